@@ -67,7 +67,7 @@ namespace plugins
             // GetFullPath resolves ".." segments first, so a name like ..\x.txt resolves outside
             // the base and fails the check.
             string lsBase = System.IO.Path.GetFullPath(psPasta + "\\");
-            if (!lsBase.EndsWith("\\"))
+            if (!lsBase.EndsWith("\\") && !lsBase.EndsWith("/"))
                 lsBase += "\\";
 
             return System.IO.Path.GetFullPath(psCaminho).StartsWith(lsBase, StringComparison.OrdinalIgnoreCase);
