@@ -473,7 +473,8 @@ namespace plugins
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             nfsecomum.Log.WriteLine("plugin_tributos BeltaroEnviarLoteRpsSincrono " + VERSAO);
-           
+
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
         }
 
         // Chamado para realizar os procedimentos de consulta de lote RPS de emissão de lote.
