@@ -42,8 +42,10 @@ namespace plugins
         public void RetornaURLs(ref string producao, ref string homologacao)
         {
             // The shared folder path is used as a plain directory, not as an address.
-            producao     = "PASTA_COMPARTILHADA_NO_SERVIDOR"; // Exemplo: c:\Windows\Temp
-            homologacao  = "PASTA_COMPARTILHADA_NO_SERVIDOR"; // Exemplo: c:\Windows\Temp
+            if (String.IsNullOrEmpty(producao))
+                producao     = "PASTA_COMPARTILHADA_NO_SERVIDOR"; // Exemplo: c:\Windows\Temp
+            if (String.IsNullOrEmpty(homologacao))
+                homologacao  = "PASTA_COMPARTILHADA_NO_SERVIDOR"; // Exemplo: c:\Windows\Temp
         }
 
         /// <summary>
