@@ -10,6 +10,7 @@ namespace testes
     {
         const string CNPJ_PRESTADOR = "12345678000199";
         const int MUNICIPIO_PRESTADOR = 4106902;
+        const int OUTRO_MUNICIPIO = 3550308;
 
         readonly string gsPasta = Path.Combine(Path.GetTempPath(), "plugin_tributos_" + Guid.NewGuid().ToString("N"));
         readonly nfsecomum.IPluginSolucao gpPlugin = new plugins.plugin_tributos();
@@ -90,6 +91,103 @@ namespace testes
             Assert.Equal("\"V\";2;148000;2450;0;000;000;000;000;300", lsLinhas[3]);
         }
 
+        // Situação, indicador do tomador, IM, IE, valor do serviço, indicador e valor do ISS retido.
+        [Theory]
+        [InlineData(3, 1, OUTRO_MUNICIPIO, "EX", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"I\";\"N\";654321;9012345;98500;\"S\";5000")]
+        [InlineData(1, 1, OUTRO_MUNICIPIO, "SP", "12345678901", OUTRO_MUNICIPIO, "ISENTO", "\"F\";\"C\";0;0;98500;\"S\";5000")]
+        [InlineData(1, 1, MUNICIPIO_PRESTADOR, "PR", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"T\";\"J\";654321;9012345;98500;\"S\";5000")]
+        [InlineData(1, 2, OUTRO_MUNICIPIO, "PR", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"T\";\"J\";654321;9012345;98500;\"N\";0")]
+        public void RegistroRAplicaAsRegrasDoRps(int piExigibilidade, int piIssRetido, int piMunicipioServico, string psUf, string psCpfCnpj, int piMunicipioTomador, string psIE, string psEsperado)
+        {
+            tcDeclaracaoPrestacaoServico lRps = NovoRps("201", 1000, (sbyte)piIssRetido, 50);
+            tcInfDeclaracaoPrestacaoServico lInf = lRps.InfDeclaracaoPrestacaoServico;
+            lInf.Servico.ExigibilidadeISS = (sbyte)piExigibilidade;
+            lInf.Servico.CodigoMunicipio = piMunicipioServico;
+            lInf.Servico.Valores.DescontoCondicionado = 5;
+            lInf.Tomador.Endereco.Uf = psUf;
+            lInf.Tomador.Endereco.CodigoMunicipio = piMunicipioTomador;
+            lInf.Tomador.IdentificacaoTomador.CpfCnpj.Item = psCpfCnpj;
+            BeltaroEnviarLoteRpsEnvio lEnvio = NovoLote(lRps);
+            lEnvio.ComplementoRps[0].InscricaoEstadualTomador = psIE;
+            string lsResposta = "";
+
+            gpPlugin.BeltaroEnviarLoteRps(lEnvio, gsPasta, null, ref lsResposta);
+
+            string[] lsCampos = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"))[1].Split(';');
+            Assert.Equal(psEsperado, String.Join(";", lsCampos[5], lsCampos[8], lsCampos[10], lsCampos[11], lsCampos[22], lsCampos[23], lsCampos[24]));
+        }
+
+        static tcComplementoServico NovoServico(string psSerie, string psNumero, string psDiscriminacao, string psObservacao)
+        {
+            return new tcComplementoServico { IdentificacaoRps = new tcIdentificacaoRps { Numero = psNumero, Serie = psSerie }, Servico = new tcDadosServico { Discriminacao = psDiscriminacao }, Observacao = psObservacao };
+        }
+
+        [Fact]
+        public void DiscriminacaoJuntaOsServicosDoRpsEAsObservacoesECortaEm1000()
+        {
+            BeltaroEnviarLoteRpsEnvio lEnvio = NovoLote(NovoRps("301", 1000, 2, 50), NovoRps("302", 1000, 2, 50));
+            lEnvio.ComplementoRps[0].Observacao = "Obs do RPS";
+            lEnvio.ComplementoServicos = new[]
+            {
+                NovoServico("1", "301", "Texto A", "Obs A"),
+                NovoServico("1", "302", new string('x', 1200), null),
+                NovoServico("2", "301", "Outra serie", "Obs de outra serie"),
+                NovoServico("1", "301", "Texto B", "Obs B")
+            };
+            string lsResposta = "";
+
+            gpPlugin.BeltaroEnviarLoteRps(lEnvio, gsPasta, null, ref lsResposta);
+
+            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            Assert.Equal("\"Texto A|Texto B| Obs do RPS Obs A Obs B\"", lsLinhas[1].Split(';')[31]);
+            Assert.Equal("\"" + new string('x', 1000) + "\"", lsLinhas[2].Split(';')[31]);
+        }
+
+        [Fact]
+        public void RegistroVSomaOsImpostosDosRegistrosR()
+        {
+            tcDeclaracaoPrestacaoServico lRps1 = NovoRps("101", 1000, 2, 50);
+            tcDeclaracaoPrestacaoServico lRps2 = NovoRps("102", 500, 2, 25);
+            lRps1.InfDeclaracaoPrestacaoServico.Servico.Valores = new tcValoresDeclaracaoServico { ValorServicos = 1000, ValorCofins = 1, ValorCsll = 2, ValorInss = 3, ValorIr = 4, ValorPis = 5 };
+            lRps2.InfDeclaracaoPrestacaoServico.Servico.Valores = new tcValoresDeclaracaoServico { ValorServicos = 500, ValorCofins = 10, ValorCsll = 20, ValorInss = 30, ValorIr = 40, ValorPis = 50 };
+            string lsResposta = "";
+
+            gpPlugin.BeltaroEnviarLoteRps(NovoLote(lRps1, lRps2), gsPasta, null, ref lsResposta);
+
+            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            Assert.EndsWith(";100000;\"N\";0;0;100;200;300;400;500;\"Servico 101|  \";", lsLinhas[1]);
+            Assert.Equal("\"V\";2;150000;000;0;1100;2200;3300;4400;5500", lsLinhas[3]);
+        }
+
+        [Fact]
+        public void EnviarLoteRpsRecusaArquivoForaDaPastaSemGravarNada()
+        {
+            string lsCompartilhada = Path.Combine(gsPasta, "compartilhada");
+            BeltaroEnviarLoteRpsEnvio lEnvio = NovoLote(NovoRps("101", 1000, 2, 50));
+            lEnvio.Arquivo = "..\\fora";
+            string lsResposta = "";
+
+            gpPlugin.BeltaroEnviarLoteRps(lEnvio, lsCompartilhada, null, ref lsResposta);
+
+            Assert.Contains("<Codigo>E99</Codigo>", lsResposta);
+            Assert.Empty(Directory.GetFiles(gsPasta, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void SerieNaoNumericaParaOsRegistrosR()
+        {
+            tcDeclaracaoPrestacaoServico lRpsLetra = NovoRps("102", 1000, 2, 50);
+            lRpsLetra.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = "A";
+            string lsResposta = "";
+
+            gpPlugin.BeltaroEnviarLoteRps(NovoLote(NovoRps("101", 1000, 2, 50), lRpsLetra, NovoRps("103", 1000, 2, 50)), gsPasta, null, ref lsResposta);
+
+            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            Assert.Equal(3, lsLinhas.Length);
+            Assert.StartsWith("\"R\";0;1;101;", lsLinhas[1]);
+            Assert.StartsWith("\"V\";3;", lsLinhas[2]);
+        }
+
         [Fact]
         public void EnviarLoteRpsSincronoGravaOMesmoArquivo()
         {
@@ -101,24 +199,57 @@ namespace testes
             Assert.Equal(3, File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt")).Length);
         }
 
-        [Fact]
-        public void ConsultarLoteRpsAchaORpsNoArquivoDeRetorno()
+        // Grava o arquivo de retorno com as NFS-e 56 (RPS 1.100) e 57 (RPS 1.101) e pede o protocolo nos arquivos dados.
+        string ConsultarLote(string psArquivo, string psProtocolo)
         {
             string lsRetorno = Path.Combine(gsPasta, "Beltaro_Retorno_" + CNPJ_PRESTADOR);
             Directory.CreateDirectory(lsRetorno);
             File.WriteAllText(Path.Combine(lsRetorno, "retorno.txt"), "56;0;1;100;2026/11/30;\n57;0;1;101;2026/12/01;\n");
             BeltaroConsultarLoteRpsEnvio lEnvio = new BeltaroConsultarLoteRpsEnvio
             {
-                Arquivo = "retorno",
-                ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ_PRESTADOR } }, Protocolo = "1.101" }
+                Arquivo = psArquivo,
+                ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = new tcIdentificacaoPrestador { CpfCnpj = new tcCpfCnpj { Item = CNPJ_PRESTADOR } }, Protocolo = psProtocolo }
             };
             string lsResposta = "";
 
             gpPlugin.BeltaroConsultarLoteRps(lEnvio, gsPasta, null, ref lsResposta);
 
+            return lsResposta;
+        }
+
+        [Fact]
+        public void ConsultarLoteRpsAchaORpsNoArquivoDeRetorno()
+        {
+            string lsResposta = ConsultarLote("retorno", "1.101");
+
             Assert.Contains("<Situacao>4</Situacao>", lsResposta);
             Assert.Contains("<Numero>202600000000057</Numero>", lsResposta);
             Assert.Contains("<DataEmissao>2026-12-01T00:00:00</DataEmissao>", lsResposta);
+        }
+
+        // Um arquivo ausente e um RPS fora do arquivo dão, cada um, a sua mensagem; um protocolo sem ponto não dá série nem número.
+        [Theory]
+        [InlineData("ausente|retorno", "1.102", "Arquivo não encontrado: ")]
+        [InlineData("retorno", "101", "O RPS de série.número ., não foi encontrado")]
+        public void ConsultarLoteRpsSemORpsRespondeSituacao2ComAsMensagens(string psArquivo, string psProtocolo, string psMensagem)
+        {
+            string lsResposta = ConsultarLote(psArquivo, psProtocolo);
+
+            Assert.Contains("<Situacao>2</Situacao>", lsResposta);
+            Assert.Contains(psMensagem, lsResposta);
+            Assert.Contains(", não foi encontrado no arquivo retorno.txt!", lsResposta);
+            Assert.DoesNotContain("<Situacao>4</Situacao>", lsResposta);
+        }
+
+        [Fact]
+        public void ExtraiSerieNumRpsProtocoloSeparaSerieENumero()
+        {
+            string lsNumero = "", lsSerie = "";
+
+            plugins.plugin_tributos.ExtraiSerieNumRpsProtocolo("1.123", ref lsNumero, ref lsSerie);
+
+            Assert.Equal("1", lsSerie);
+            Assert.Equal("123", lsNumero);
         }
 
         [Fact]
