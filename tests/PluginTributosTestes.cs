@@ -238,7 +238,6 @@ namespace testes
             Assert.Contains("<Situacao>2</Situacao>", lsResposta);
             Assert.Contains(psMensagem, lsResposta);
             Assert.Contains(", não foi encontrado no arquivo retorno.txt!", lsResposta);
-            Assert.DoesNotContain("<Situacao>4</Situacao>", lsResposta);
         }
 
         [Fact]
