@@ -74,15 +74,22 @@ namespace testes
             return lEnvio;
         }
 
-        [Fact]
-        public void EnviarLoteRpsGravaRegistrosIRVComValoresETotais()
+        // Envia o lote para a pasta, confere a resposta de sucesso e devolve as linhas do arquivo gravado.
+        string[] EnviarLote(BeltaroEnviarLoteRpsEnvio pEnvio)
         {
             string lsResposta = "";
 
-            gpPlugin.BeltaroEnviarLoteRps(NovoLote(NovoRps("101", 1000, 2, 50), NovoRps("102", 500, 1, 24.5m)), gsPasta, null, ref lsResposta);
+            gpPlugin.BeltaroEnviarLoteRps(pEnvio, gsPasta, null, ref lsResposta);
 
             Assert.Contains("<Codigo>00</Codigo>", lsResposta);
-            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            return File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+        }
+
+        [Fact]
+        public void EnviarLoteRpsGravaRegistrosIRVComValoresETotais()
+        {
+            string[] lsLinhas = EnviarLote(NovoLote(NovoRps("101", 1000, 2, 50), NovoRps("102", 500, 1, 24.5m)));
+
             Assert.Equal(4, lsLinhas.Length);
             Assert.StartsWith("\"I\";001;123456;", lsLinhas[0]);
             Assert.StartsWith("\"R\";0;1;101;\"2026/12/01\";\"T\";0107;500;\"J\";98765432000110;654321;9012345;", lsLinhas[1]);
@@ -109,11 +116,8 @@ namespace testes
             lInf.Tomador.IdentificacaoTomador.CpfCnpj.Item = psCpfCnpj;
             BeltaroEnviarLoteRpsEnvio lEnvio = NovoLote(lRps);
             lEnvio.ComplementoRps[0].InscricaoEstadualTomador = psIE;
-            string lsResposta = "";
 
-            gpPlugin.BeltaroEnviarLoteRps(lEnvio, gsPasta, null, ref lsResposta);
-
-            string[] lsCampos = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"))[1].Split(';');
+            string[] lsCampos = EnviarLote(lEnvio)[1].Split(';');
             Assert.Equal(psEsperado, String.Join(";", lsCampos[5], lsCampos[8], lsCampos[10], lsCampos[11], lsCampos[22], lsCampos[23], lsCampos[24]));
         }
 
@@ -134,11 +138,8 @@ namespace testes
                 NovoServico("2", "301", "Outra serie", "Obs de outra serie"),
                 NovoServico("1", "301", "Texto B", "Obs B")
             };
-            string lsResposta = "";
 
-            gpPlugin.BeltaroEnviarLoteRps(lEnvio, gsPasta, null, ref lsResposta);
-
-            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            string[] lsLinhas = EnviarLote(lEnvio);
             Assert.Equal("\"Texto A|Texto B| Obs do RPS Obs A Obs B\"", lsLinhas[1].Split(';')[31]);
             Assert.Equal("\"" + new string('x', 1000) + "\"", lsLinhas[2].Split(';')[31]);
         }
@@ -150,11 +151,8 @@ namespace testes
             tcDeclaracaoPrestacaoServico lRps2 = NovoRps("102", 500, 2, 25);
             lRps1.InfDeclaracaoPrestacaoServico.Servico.Valores = new tcValoresDeclaracaoServico { ValorServicos = 1000, ValorCofins = 1, ValorCsll = 2, ValorInss = 3, ValorIr = 4, ValorPis = 5 };
             lRps2.InfDeclaracaoPrestacaoServico.Servico.Valores = new tcValoresDeclaracaoServico { ValorServicos = 500, ValorCofins = 10, ValorCsll = 20, ValorInss = 30, ValorIr = 40, ValorPis = 50 };
-            string lsResposta = "";
 
-            gpPlugin.BeltaroEnviarLoteRps(NovoLote(lRps1, lRps2), gsPasta, null, ref lsResposta);
-
-            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            string[] lsLinhas = EnviarLote(NovoLote(lRps1, lRps2));
             Assert.EndsWith(";100000;\"N\";0;0;100;200;300;400;500;\"Servico 101|  \";", lsLinhas[1]);
             Assert.Equal("\"V\";2;150000;000;0;1100;2200;3300;4400;5500", lsLinhas[3]);
         }
@@ -178,11 +176,8 @@ namespace testes
         {
             tcDeclaracaoPrestacaoServico lRpsLetra = NovoRps("102", 1000, 2, 50);
             lRpsLetra.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = "A";
-            string lsResposta = "";
 
-            gpPlugin.BeltaroEnviarLoteRps(NovoLote(NovoRps("101", 1000, 2, 50), lRpsLetra, NovoRps("103", 1000, 2, 50)), gsPasta, null, ref lsResposta);
-
-            string[] lsLinhas = File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
+            string[] lsLinhas = EnviarLote(NovoLote(NovoRps("101", 1000, 2, 50), lRpsLetra, NovoRps("103", 1000, 2, 50)));
             Assert.Equal(3, lsLinhas.Length);
             Assert.StartsWith("\"R\";0;1;101;", lsLinhas[1]);
             Assert.StartsWith("\"V\";3;", lsLinhas[2]);
