@@ -81,21 +81,21 @@ namespace plugins
         }
 
         /// <summary>
-        /// In a custom .NET format string, "/" is replaced by the current culture's date separator.
+        /// The invariant culture keeps "/" as the date separator, whatever the current culture.
         /// </summary>
         string data(DateTime valor)
         {
-            return aspas(valor.ToString("yyyy/MM/dd"));
+            return aspas(valor.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>
         /// The amount is written with two implied decimals and no separator. For example, 12.5
-        /// becomes "12.50" and then "1250" when the current culture uses a dot. The result is not
-        /// quoted, unlike text fields.
+        /// becomes "12.50" in the invariant culture and then "1250". The result is not quoted,
+        /// unlike text fields.
         /// </summary>
         string valor(decimal valor)
         {
-            string sValor = valor.ToString("0.00");
+            string sValor = valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             
             return sValor.Replace(".", "");
         }

@@ -85,10 +85,25 @@ namespace testes
             return File.ReadAllLines(Path.Combine(gsPasta, "lote1.txt"));
         }
 
-        [Fact]
-        public void EnviarLoteRpsGravaRegistrosIRVComValoresETotais()
+        // Os valores e as datas têm o mesmo formato na cultura brasileira (vírgula decimal) e na alemã (datas com ponto).
+        [Theory]
+        [InlineData("pt-BR")]
+        [InlineData("de-DE")]
+        public void EnviarLoteRpsGravaRegistrosIRVComValoresETotais(string psCultura)
         {
-            string[] lsLinhas = EnviarLote(NovoLote(NovoRps("101", 1000, 2, 50), NovoRps("102", 500, 1, 24.5m)));
+            System.Globalization.CultureInfo lCultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(psCultura);
+            BeltaroEnviarLoteRpsEnvio lEnvio = NovoLote(NovoRps("101", 1000, 2, 50), NovoRps("102", 500, 1, 24.5m));
+            string[] lsLinhas;
+
+            try
+            {
+                lsLinhas = EnviarLote(lEnvio);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = lCultura;
+            }
 
             Assert.Equal(4, lsLinhas.Length);
             Assert.StartsWith("\"I\";001;123456;", lsLinhas[0]);
