@@ -303,7 +303,7 @@ namespace plugins
 
         /// <summary>
         /// The count is the full ListaRps length, not the number of R lines actually written. The
-        /// sums are only what R records have added so far in this instance.
+        /// sums are what the R records of this file have added.
         /// </summary>
         void RegistroTipoV(System.IO.StreamWriter arq, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
         {
@@ -452,6 +452,9 @@ namespace plugins
                 return;
             }
 
+            // Os somatórios do registro V são os de cada arquivo.
+            gdSomaValorServicos = gdSomaValorISSRetido = gdSomaValorCofins = gdSomaValorCsll = gdSomaValorInss = gdSomaValorIr = gdSomaValorPis = 0;
+
             // StreamWriter overwrites an existing file of the same name.
             System.IO.StreamWriter arq = new System.IO.StreamWriter(dirWebservice + "\\" + nomeArquivo);
 
@@ -489,6 +492,7 @@ namespace plugins
 
             string dirWebservice = url;
             string dirRetorno = DiretorioRetorno(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
+            gsMensagemRetorno = "";
             
             // Cria a pasta de retorno, caso ela não exista.
             if (!System.IO.Directory.Exists(dirWebservice + "\\" + dirRetorno))

@@ -98,6 +98,8 @@ namespace testes
 
             try
             {
+                // O mesmo plug-in envia o lote duas vezes: o registro V tem os totais de um arquivo só.
+                EnviarLote(lEnvio);
                 lsLinhas = EnviarLote(lEnvio);
             }
             finally
@@ -245,6 +247,8 @@ namespace testes
         {
             string lsResposta = ConsultarLote(psArquivo, psProtocolo);
 
+            // A mesma consulta no mesmo plug-in não repete as mensagens da anterior.
+            Assert.Equal(lsResposta, ConsultarLote(psArquivo, psProtocolo));
             Assert.Contains("<Situacao>2</Situacao>", lsResposta);
             Assert.Contains(psMensagem, lsResposta);
             Assert.Contains(", não foi encontrado no arquivo retorno.txt!", lsResposta);
