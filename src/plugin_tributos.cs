@@ -245,10 +245,10 @@ namespace plugins
 
         /// <summary>
         /// ComplementoRps is indexed in step with ListaRps, so it must have at least as many
-        /// entries. A non-numeric series stops the loop, and R lines already written stay in the
-        /// file.
+        /// entries. A non-numeric series stops the loop and returns false, so that the caller
+        /// discards the file.
         /// </summary>
-        void RegistroTipoR(System.IO.StreamWriter arq, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
+        bool RegistroTipoR(System.IO.StreamWriter arq, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
         {
             nfsetipos.tcLoteRps rpsEnviados = envio.EnviarLoteRpsEnvio.LoteRps;
 
@@ -262,7 +262,7 @@ namespace plugins
                 {
                     nfsecomum.Log.WriteLine("ERRO: série do RPS deve ser numérica: " + envio.ComplementoRps[i].IdentificacaoRps.Serie);
 
-                    return;
+                    return false;
                 }
                 
                 // The field order and count form the R record layout, and each field ends with
@@ -299,11 +299,13 @@ namespace plugins
                               valor(j.Servico.Valores.ValorPis) + ";" +
                               Discriminacao(envio, j.Rps.IdentificacaoRps) + ";");
             }
+
+            return true;
         }
 
         /// <summary>
-        /// The count is the full ListaRps length, not the number of R lines actually written. The
-        /// sums are what the R records of this file have added.
+        /// The count is the full ListaRps length. The sums are what the R records of this file have
+        /// added.
         /// </summary>
         void RegistroTipoV(System.IO.StreamWriter arq, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
         {
@@ -457,17 +459,33 @@ namespace plugins
 
             // StreamWriter overwrites an existing file of the same name.
             System.IO.StreamWriter arq = new System.IO.StreamWriter(dirWebservice + "\\" + nomeArquivo);
+            bool lbSeriesNumericas;
 
-            // Registro tipo I: mestre, contendo o CODIGO DA EM
-            RegistroTipoI(arq, envio);
+            try
+            {
+                // Registro tipo I: mestre, contendo o CODIGO DA EM
+                RegistroTipoI(arq, envio);
 
-            // Registro tipo R: detalhe, contendo os dados dos RPS
-            RegistroTipoR(arq, envio);
-            
-            // Registro tipo V: rodapé, contendo os dados de total
-            RegistroTipoV(arq, envio);
+                // Registro tipo R: detalhe, contendo os dados dos RPS
+                lbSeriesNumericas = RegistroTipoR(arq, envio);
 
-            arq.Close();
+                // Registro tipo V: rodapé, contendo os dados de total
+                RegistroTipoV(arq, envio);
+            }
+            finally
+            {
+                arq.Close();
+            }
+
+            // Uma série não numérica interrompe os registros R: o arquivo incompleto é apagado e o lote, recusado.
+            if (!lbSeriesNumericas)
+            {
+                System.IO.File.Delete(dirWebservice + "\\" + nomeArquivo);
+
+                resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Série do RPS deve ser numérica: arquivo " + nomeArquivo +
+                           " não gerado</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                return;
+            }
 
             // The success message includes the full path of the generated file.
             resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>00</Codigo><Mensagem>Arquivo " + dirWebservice + "\\" + nomeArquivo +

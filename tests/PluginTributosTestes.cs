@@ -189,15 +189,16 @@ namespace testes
         }
 
         [Fact]
-        public void SerieNaoNumericaParaOsRegistrosR()
+        public void SerieNaoNumericaRecusaOLoteSemDeixarArquivo()
         {
             tcDeclaracaoPrestacaoServico lRpsLetra = NovoRps("102", 1000, 2, 50);
             lRpsLetra.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = "A";
+            string lsResposta = "";
 
-            string[] lsLinhas = EnviarLote(NovoLote(NovoRps("101", 1000, 2, 50), lRpsLetra, NovoRps("103", 1000, 2, 50)));
-            Assert.Equal(3, lsLinhas.Length);
-            Assert.StartsWith("\"R\";0;1;101;", lsLinhas[1]);
-            Assert.StartsWith("\"V\";3;", lsLinhas[2]);
+            gpPlugin.BeltaroEnviarLoteRps(NovoLote(NovoRps("101", 1000, 2, 50), lRpsLetra, NovoRps("103", 1000, 2, 50)), gsPasta, null, ref lsResposta);
+
+            Assert.Contains("<Codigo>E99</Codigo>", lsResposta);
+            Assert.False(File.Exists(Path.Combine(gsPasta, "lote1.txt")));
         }
 
         [Fact]
