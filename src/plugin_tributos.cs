@@ -549,25 +549,29 @@ namespace plugins
                     // Faz a leitura para comparação
                     System.IO.StreamReader srRET = new System.IO.StreamReader(nomeArquivoPesq);
 
-                    // The protocol is parsed again for each file. The resulting serie and numero
-                    // are compared as exact strings, with no padding.
-                    ExtraiSerieNumRpsProtocolo(envio.ConsultarLoteRpsEnvio.Protocolo, ref numero, ref serie);
-
-                    string sLinha;
-
-                    while ((sLinha = srRET.ReadLine()) != null)
+                    try
                     {
-                        if (BuscaCampoLinha(sLinha, 3) == serie && BuscaCampoLinha(sLinha, 4) == numero)
+                        // The protocol is parsed again for each file. The resulting serie and numero
+                        // are compared as exact strings, with no padding.
+                        ExtraiSerieNumRpsProtocolo(envio.ConsultarLoteRpsEnvio.Protocolo, ref numero, ref serie);
+
+                        string sLinha;
+
+                        while ((sLinha = srRET.ReadLine()) != null)
                         {
-                            // The first matching line in the first file that contains it wins, and
-                            // the remaining files are not read.
-                            resposta = retornoConsultaLote(preencheDadosNota(sLinha));
-                            srRET.Close();
-                            return;
+                            if (BuscaCampoLinha(sLinha, 3) == serie && BuscaCampoLinha(sLinha, 4) == numero)
+                            {
+                                // The first matching line in the first file that contains it wins, and
+                                // the remaining files are not read.
+                                resposta = retornoConsultaLote(preencheDadosNota(sLinha));
+                                return;
+                            }
                         }
                     }
-
-                    srRET.Close();
+                    finally
+                    {
+                        srRET.Close();
+                    }
 
                     retornoConsultarLoteErro("<Mensagem>O RPS de série.número " + serie + "." + numero + ", não foi encontrado no arquivo " + arquivos[j] + "!</Mensagem><Correcao>Pesquise novamente esse RPS em outro arquivo</Correcao>");
                 }
