@@ -198,14 +198,14 @@ namespace plugins
         }
 
         /// <summary>
-        /// Any value that does not fit in an int, such as letters or a number beyond int range, is
-        /// written as "0".
+        /// Any value that is not a number, such as "ISENTO", is written as "0". A long holds the
+        /// longest IE (14 digits).
         /// </summary>
         string InscricaoEstadual(string psIE)
         {
-            int liTemp;
+            long llTemp;
 
-            if (int.TryParse(psIE, out liTemp))
+            if (long.TryParse(psIE, out llTemp))
                 return psIE;
             else
                 return "0";

@@ -117,7 +117,7 @@ namespace testes
 
         // Situação, indicador do tomador, IM, IE, valor do serviço, indicador e valor do ISS retido.
         [Theory]
-        [InlineData(3, 1, OUTRO_MUNICIPIO, "EX", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"I\";\"N\";654321;9012345;98500;\"S\";5000")]
+        [InlineData(3, 1, OUTRO_MUNICIPIO, "EX", "98765432000110", MUNICIPIO_PRESTADOR, "110042490114", "\"I\";\"N\";654321;110042490114;98500;\"S\";5000")]
         [InlineData(1, 1, OUTRO_MUNICIPIO, "SP", "12345678901", OUTRO_MUNICIPIO, "ISENTO", "\"F\";\"C\";0;0;98500;\"S\";5000")]
         [InlineData(1, 1, MUNICIPIO_PRESTADOR, "PR", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"T\";\"J\";654321;9012345;98500;\"S\";5000")]
         [InlineData(1, 2, OUTRO_MUNICIPIO, "PR", "98765432000110", MUNICIPIO_PRESTADOR, "9012345", "\"T\";\"J\";654321;9012345;98500;\"N\";0")]
