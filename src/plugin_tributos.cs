@@ -449,7 +449,7 @@ namespace plugins
             {
                 nfsecomum.Log.WriteLine("ERRO: nome de arquivo inválido: " + nomeArquivo);
 
-                resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nome de arquivo inválido: " + nomeArquivo +
+                resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nome de arquivo inválido: " + System.Security.SecurityElement.Escape(nomeArquivo) +
                            "</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 return;
             }
@@ -482,13 +482,13 @@ namespace plugins
             {
                 System.IO.File.Delete(dirWebservice + "\\" + nomeArquivo);
 
-                resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Série do RPS deve ser numérica: arquivo " + nomeArquivo +
+                resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Série do RPS deve ser numérica: arquivo " + System.Security.SecurityElement.Escape(nomeArquivo) +
                            " não gerado</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 return;
             }
 
             // The success message includes the full path of the generated file.
-            resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>00</Codigo><Mensagem>Arquivo " + dirWebservice + "\\" + nomeArquivo +
+            resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>00</Codigo><Mensagem>Arquivo " + System.Security.SecurityElement.Escape(dirWebservice + "\\" + nomeArquivo) +
                        " gerado com sucesso</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
         }
 
@@ -542,7 +542,7 @@ namespace plugins
                 if (!DentroDaPasta(dirWebservice + "\\" + dirRetorno, nomeArquivoPesq) || !System.IO.File.Exists(nomeArquivoPesq))
                 {
                     nfsecomum.Log.WriteLine("Arquivo "+nomeArquivoPesq+", não encontrado!");
-                    retornoConsultarLoteErro("<Mensagem>Arquivo não encontrado: " + nomeArquivoPesq + "!</Mensagem><Correcao>Pesquise novamente um arquivo existente no diretório (" + dirRetorno + ").</Correcao>");
+                    retornoConsultarLoteErro("<Mensagem>Arquivo não encontrado: " + System.Security.SecurityElement.Escape(nomeArquivoPesq) + "!</Mensagem><Correcao>Pesquise novamente um arquivo existente no diretório (" + dirRetorno + ").</Correcao>");
                 }
                 else
                 {
@@ -573,7 +573,7 @@ namespace plugins
                         srRET.Close();
                     }
 
-                    retornoConsultarLoteErro("<Mensagem>O RPS de série.número " + serie + "." + numero + ", não foi encontrado no arquivo " + arquivos[j] + "!</Mensagem><Correcao>Pesquise novamente esse RPS em outro arquivo</Correcao>");
+                    retornoConsultarLoteErro("<Mensagem>O RPS de série.número " + serie + "." + numero + ", não foi encontrado no arquivo " + System.Security.SecurityElement.Escape(arquivos[j]) + "!</Mensagem><Correcao>Pesquise novamente esse RPS em outro arquivo</Correcao>");
                 }
 
                 if (bEncontrado)
