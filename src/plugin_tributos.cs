@@ -5,9 +5,6 @@ namespace plugins
     public class plugin_tributos : nfsecomum.IPluginSolucao
     {
         const string VERSAO      = "v1.0.2  29/04/2014";
-        /// <summary>
-        /// Unused in the code shown.
-        /// </summary>
         const string NAMESPACE   = "";
         /// <summary>
         /// The return folder name is this prefix followed by the provider's CNPJ.
