@@ -251,7 +251,7 @@ namespace plugins
 
             for (int i = 0; i < rpsEnviados.ListaRps.Length; i++)
             {
-                nfsetipos.tcInfDeclaracaoPrestacaoServico j = rpsEnviados.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico infDecPresServ = rpsEnviados.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
                 int liSerie;
 
@@ -267,34 +267,34 @@ namespace plugins
                 arq.WriteLine(aspas("R") + ";" + "0" + ";" + // alguns órgãos não permitem letras no campo serie
                               envio.ComplementoRps[i].IdentificacaoRps.Serie + ";" +
                               envio.ComplementoRps[i].IdentificacaoRps.Numero + ";" + 
-                              data(j.Rps.DataEmissao) + ";" + 
-                              RpsSituacao(j, envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio) + ";" + 
-                              j.Servico.CodigoTributacaoMunicipio + ";" +
-                              valor(j.Servico.Valores.Aliquota) + ";" + 
-                              TomadorIndicador(j.Tomador.IdentificacaoTomador.CpfCnpj.Item, j.Tomador.Endereco.Uf) + ";" + 
-                              j.Tomador.IdentificacaoTomador.CpfCnpj.Item + ";" +
-                              InscricaoMunicipal(j.Tomador.IdentificacaoTomador.InscricaoMunicipal, j.Tomador.Endereco.CodigoMunicipio, envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio) + ";" + // IM
+                              data(infDecPresServ.Rps.DataEmissao) + ";" + 
+                              RpsSituacao(infDecPresServ, envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio) + ";" + 
+                              infDecPresServ.Servico.CodigoTributacaoMunicipio + ";" +
+                              valor(infDecPresServ.Servico.Valores.Aliquota) + ";" + 
+                              TomadorIndicador(infDecPresServ.Tomador.IdentificacaoTomador.CpfCnpj.Item, infDecPresServ.Tomador.Endereco.Uf) + ";" + 
+                              infDecPresServ.Tomador.IdentificacaoTomador.CpfCnpj.Item + ";" +
+                              InscricaoMunicipal(infDecPresServ.Tomador.IdentificacaoTomador.InscricaoMunicipal, infDecPresServ.Tomador.Endereco.CodigoMunicipio, envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio) + ";" + // IM
                               InscricaoEstadual(envio.ComplementoRps[i].InscricaoEstadualTomador) + ";" +
-                              aspas(j.Tomador.RazaoSocial) + ";" +
+                              aspas(infDecPresServ.Tomador.RazaoSocial) + ";" +
                               aspas("end") + ";" +
-                              aspas(j.Tomador.Endereco.Endereco) + ";" +
-                              j.Tomador.Endereco.Numero + ";" +
-                              aspas(j.Tomador.Endereco.Complemento) + ";" +
-                              aspas(j.Tomador.Endereco.Bairro) + ";" +
+                              aspas(infDecPresServ.Tomador.Endereco.Endereco) + ";" +
+                              infDecPresServ.Tomador.Endereco.Numero + ";" +
+                              aspas(infDecPresServ.Tomador.Endereco.Complemento) + ";" +
+                              aspas(infDecPresServ.Tomador.Endereco.Bairro) + ";" +
                               aspas(envio.ComplementoRps[i].NomeMunicipioTomador) + ";" +
-                              aspas(j.Tomador.Endereco.Uf) + ";" +
-                              j.Tomador.Endereco.Cep + ";" +
-                              aspas(j.Tomador.Contato.Email) + ";" +
-                              ValorServico(j) + ";" +
-                              IndicadorIssRetido(j.Servico.IssRetido) + ";" +
-                              ValorIssRetido(j.Servico.IssRetido, j.Servico.Valores.ValorIss) + ";" +
+                              aspas(infDecPresServ.Tomador.Endereco.Uf) + ";" +
+                              infDecPresServ.Tomador.Endereco.Cep + ";" +
+                              aspas(infDecPresServ.Tomador.Contato.Email) + ";" +
+                              ValorServico(infDecPresServ) + ";" +
+                              IndicadorIssRetido(infDecPresServ.Servico.IssRetido) + ";" +
+                              ValorIssRetido(infDecPresServ.Servico.IssRetido, infDecPresServ.Servico.Valores.ValorIss) + ";" +
                               "0;" + // valor IPI
-                              valor(j.Servico.Valores.ValorCofins) + ";" +
-                              valor(j.Servico.Valores.ValorCsll) + ";" +
-                              valor(j.Servico.Valores.ValorInss) + ";" +
-                              valor(j.Servico.Valores.ValorIr) + ";" +
-                              valor(j.Servico.Valores.ValorPis) + ";" +
-                              Discriminacao(envio, j.Rps.IdentificacaoRps) + ";");
+                              valor(infDecPresServ.Servico.Valores.ValorCofins) + ";" +
+                              valor(infDecPresServ.Servico.Valores.ValorCsll) + ";" +
+                              valor(infDecPresServ.Servico.Valores.ValorInss) + ";" +
+                              valor(infDecPresServ.Servico.Valores.ValorIr) + ";" +
+                              valor(infDecPresServ.Servico.Valores.ValorPis) + ";" +
+                              Discriminacao(envio, infDecPresServ.Rps.IdentificacaoRps) + ";");
             }
 
             return true;
@@ -362,13 +362,13 @@ namespace plugins
         /// "000000" gives 2014-03-05T00:00:00, which is used as both the emission date and the
         /// competência. Situacao 4 is the processed status returned on a match.
         /// </summary>
-        string retornoConsultaLote(Nota envio)
+        string retornoConsultaLote(Nota nota)
         {  
-            string competencia =  DateTime.Parse(envio.dataEmissao).Year + "-" + DateTime.Parse(envio.dataEmissao).Month.ToString().PadLeft(2, '0')+ "-" + DateTime.Parse(envio.dataEmissao).Day.ToString().PadLeft(2, '0')
-                                  + "T" + envio.horaEmissao.Substring(0,2) + ":" + envio.horaEmissao.Substring(2,2) + ":" + envio.horaEmissao.Substring(4,2);
-            envio.competencia = competencia;
+            string competencia =  DateTime.Parse(nota.dataEmissao).Year + "-" + DateTime.Parse(nota.dataEmissao).Month.ToString().PadLeft(2, '0')+ "-" + DateTime.Parse(nota.dataEmissao).Day.ToString().PadLeft(2, '0')
+                                  + "T" + nota.horaEmissao.Substring(0,2) + ":" + nota.horaEmissao.Substring(2,2) + ":" + nota.horaEmissao.Substring(4,2);
+            nota.competencia = competencia;
 
-            string retorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + envio.numeroNFSe+ "</Numero><CodigoVerificacao>" + envio.codigoAutenticidade + "</CodigoVerificacao><DataEmissao>" +  competencia + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + envio.numeroRps+ "</Numero><Serie>" + envio.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" +  competencia + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + envio.competencia + "</Competencia><OptanteSimplesNacional>0</OptanteSimplesNacional><IncentivoFiscal>0</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
+            string retorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + nota.numeroNFSe+ "</Numero><CodigoVerificacao>" + nota.codigoAutenticidade + "</CodigoVerificacao><DataEmissao>" +  competencia + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + nota.numeroRps+ "</Numero><Serie>" + nota.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" +  competencia + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + nota.competencia + "</Competencia><OptanteSimplesNacional>0</OptanteSimplesNacional><IncentivoFiscal>0</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
 
              return retorno;
         }
