@@ -368,9 +368,7 @@ namespace plugins
                                   + "T" + nota.horaEmissao.Substring(0,2) + ":" + nota.horaEmissao.Substring(2,2) + ":" + nota.horaEmissao.Substring(4,2);
             nota.competencia = competencia;
 
-            string retorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + nota.numeroNFSe+ "</Numero><CodigoVerificacao>" + nota.codigoAutenticidade + "</CodigoVerificacao><DataEmissao>" +  competencia + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + nota.numeroRps+ "</Numero><Serie>" + nota.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" +  competencia + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + nota.competencia + "</Competencia><OptanteSimplesNacional>0</OptanteSimplesNacional><IncentivoFiscal>0</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
-
-             return retorno;
+            return "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + nota.numeroNFSe+ "</Numero><CodigoVerificacao>" + nota.codigoAutenticidade + "</CodigoVerificacao><DataEmissao>" +  competencia + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + nota.numeroRps+ "</Numero><Serie>" + nota.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" +  competencia + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + nota.competencia + "</Competencia><OptanteSimplesNacional>0</OptanteSimplesNacional><IncentivoFiscal>0</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
         }
 
         /// <summary>
@@ -516,11 +514,8 @@ namespace plugins
             nfsecomum.Log.WriteLine("envio.Arquivo: " + envio.Arquivo);
             nfsecomum.Log.WriteLine("Protocolo: " + envio.ConsultarLoteRpsEnvio.Protocolo);
 
-            string[] arquivos = null;
-            string nomeArquivo = envio.Arquivo;
-
             //retorna todos os arquivos passados na requisicao, delimitados por | 
-            arquivos = retornaArquivos(nomeArquivo);         
+            string[] arquivos = retornaArquivos(envio.Arquivo);
 
             bool bEncontrado = false;
             string numero = "";
